@@ -25,8 +25,15 @@ namespace CytaLix
 			bool signResult = true;
 			try
 			{
+				// Sign a copy without the placeholders, whose place the signature takes.
+				XmlDocument xmlDocToSign = (XmlDocument)xmlDoc.CloneNode(true);
+				xmlDocToSign.PreserveWhitespace = xmlDoc.PreserveWhitespace;
+				XmlNodeList xmlNLToSign = xmlDocToSign.GetElementsByTagName(BMDSIGNATURENODE);
+				while(xmlNLToSign.Count > 0)
+					xmlNLToSign[0].ParentNode.RemoveChild(xmlNLToSign[0]);
+
 				// Create a SignedXml object.
-				SignedXml signedXml = new SignedXml(xmlDoc);
+				SignedXml signedXml = new SignedXml(xmlDocToSign);
 
 				// Add the key to the SignedXml document.
 				X509Certificate2 cert = new X509Certificate2(FCertFile, FCertPassword);

@@ -84,6 +84,12 @@ namespace CytaLix.Tests
 				Assert.Equal("Signature", signature.LocalName);
 				Assert.Equal(SignedXml.XmlDsigNamespaceUrl, signature.NamespaceURI);
 			}
+
+			Run("<Invoice>\n\t<VALNENEXSignature/>\n</Invoice>", "secret");
+			signedDoc = Load(FSignedFile);
+			SignedXml signedXml = new SignedXml(signedDoc);
+			signedXml.LoadXml((XmlElement)signedDoc.DocumentElement.ChildNodes[1]);
+			Assert.True(signedXml.CheckSignature(FCert, true));
 		}
 
 		[Fact]
