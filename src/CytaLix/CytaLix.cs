@@ -75,7 +75,7 @@ namespace CytaLix
 				XmlDocument     xmlResult   = new XmlDocument();
 				xmlResult.CreateXmlDeclaration("1.0", "UTF-8", "yes");
 				XmlElement      xmlRoot     = xmlResult.CreateElement("Result");
-				XmlNode         xmlNodeRoot = xmlResult.AppendChild(xmlRoot);
+				xmlResult.AppendChild(xmlRoot);
 
 				XmlNode xmlResultValue      = xmlResult.CreateElement("Value");
 				xmlResultValue.InnerText    = result;
@@ -84,7 +84,7 @@ namespace CytaLix
 				xmlLastError.Value          = lastError;
 
 				xmlResultValue.Attributes.Append(xmlLastError);
-				xmlNodeRoot.AppendChild(xmlResultValue);
+				xmlRoot.AppendChild(xmlResultValue);
 				xmlResult.Save(xmlResultFile);
 			}
 			catch(Exception exc)
