@@ -69,8 +69,8 @@ namespace CytaLix
 					while(xmlNLBMDSignature.Count > 0)
 					{
 						
-						XmlNode xmlNBMDSignature    = xmlNLBMDSignature[0].ParentNode;
-						xmlNBMDSignature.ReplaceChild(xmlNodeSignature.CloneNode(true), xmlNLBMDSignature[0]);
+						XmlNode xmlNBMDSignatureParent = xmlNLBMDSignature[0].ParentNode;
+						xmlNBMDSignatureParent.ReplaceChild(xmlNodeSignature.CloneNode(true), xmlNLBMDSignature[0]);
 					}
 				}
 				else if(xmlDoc.DocumentElement != null)
